@@ -45,7 +45,7 @@ public sealed class ActivationWindow : Window
         heading.FontWeight = FontWeights.Bold;
         panel.Children.Add(heading);
         panel.Children.Add(CreateTextBlock(GetString139(), 17, null));
-        instructions = CreateTextBlock(pathy.StatusMessage(), 14, TooltipBorderBrush);
+        instructions = CreateTextBlock(pathy.StatusMessage, 14, TooltipBorderBrush);
         instructions.MinHeight = 64;
         AutomationProperties.SetLiveSetting(instructions, AutomationLiveSetting.Polite);
         panel.Children.Add(instructions);
@@ -74,10 +74,10 @@ public sealed class ActivationWindow : Window
         Closed += (_, _) => { closed = true; if (!learned) quit(); };
         // With a stored key, the licence is re-checked on load without user input, and the window
         // closes itself if the check passes.
-        Loaded += async (_, _) => { if (pathy.HasActivationKey()) await CheckKey(false); };
+        Loaded += async (_, _) => { if (pathy.HasActivationKey) await CheckKey(false); };
     }
 
-    public void RefreshStatus() => instructions.Text = pathy.StatusMessage();
+    public void RefreshStatus() => instructions.Text = pathy.StatusMessage;
 
     /// <summary>
     /// With wrongIsErase true, the typed key is activated; with false, the existing licence is

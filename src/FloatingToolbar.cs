@@ -427,7 +427,7 @@ public sealed class FloatingToolbar : Window
         {
             // With Select, the palette is enabled only when a selected item exists, is not locked
             // and is not of the excluded kind.
-            var selected = _owner.PrimaryCanvas?.oc().bhw;
+            var selected = _owner.PrimaryCanvas?.GetInkLayer().SelectedItem;
             colorMenu = selected != null && !selected.Locked && selected.Kind != StringTable.GetString68();
         }
         // In Mouse mode the swatches and palette button show the halo colour, otherwise the pen
@@ -525,7 +525,7 @@ public sealed class FloatingToolbar : Window
             if (tool == Tool.Mouse)
             {
                 _owner.GetSettings().HaloSize = _slider.Value;
-                _owner.GetCaptionWindow().oz();
+                _owner.GetCaptionWindow().RequestRedraw();
                 _owner.MarkSettingsDirty();
             }
             else if (tool == Tool.Text || tool == Tool.Emoji) { _owner.GetSettings().TextSize = _slider.Value; _owner.MarkSettingsDirty(); }

@@ -83,7 +83,7 @@ public sealed class TextOverlayWindow : W.Window
         controller.ReportStatus(StringTable.GetString123());
     }
 
-    private string GetInputBackground() { return GetInkLayer().PaperStyle() == StringTable.GetString63() ? StringTable.GetString125() : StringTable.GetString124(); }
+    private string GetInputBackground() { return GetInkLayer().PaperStyle == StringTable.GetString63() ? StringTable.GetString125() : StringTable.GetString124(); }
 
     public void CloseTextInput(bool commit)
     {
@@ -160,7 +160,7 @@ public sealed class CursorHaloWindow : W.Window
             W.Point point = new(210, 210);
             W.Media.SolidColorBrush brush = ShapeRenderer.CreateBrush(setting.HaloColor);
             double r = setting.HaloSize / 2.0;
-            if (setting.Halo && !owner.cursorHalo.IsHaloApplied()) global::AddOns.HaloRenderer.DrawHalo(drawingContext, point, setting.HaloStyle, setting.HaloColor, r, setting.HaloThickness, setting.HaloOpacity);
+            if (setting.Halo && !owner.cursorHalo.IsHaloApplied) global::AddOns.HaloRenderer.DrawHalo(drawingContext, point, setting.HaloStyle, setting.HaloColor, r, setting.HaloThickness, setting.HaloOpacity);
             // t runs from 0 to 1 over 0.65 seconds after the last click, so the effect grows from
             // 12 to 62 DIP and fades out. Before any click, clickTime is its default, so t is huge
             // and nothing is drawn.
@@ -268,9 +268,9 @@ public sealed class CursorHaloWindow : W.Window
         // The system-cursor halo check runs at most every 100 ms. A redraw happens only when its
         // applied state flips, because OnRender skips drawing its own halo while the system one is
         // active.
-        if (DateTime.UtcNow >= nextHaloCheck) { bool wasApplied = cursorHalo.IsHaloApplied();
+        if (DateTime.UtcNow >= nextHaloCheck) { bool wasApplied = cursorHalo.IsHaloApplied;
             // This uses a floor of 96 DPI, not 1, so the scale passed on is never below 1.0.
-            cursorHalo.ApplyHalo(controller.GetSettings(), Math.Max(96u, NativeMethods.GetDpiForWindow(NativeMethods.GetWindowHandle(this))) / 96.0, NativeMethods.IsPointCoveredByOtherProcess(this, cursor)); if (wasApplied != cursorHalo.IsHaloApplied()) renderer.InvalidateVisual(); nextHaloCheck = DateTime.UtcNow.AddMilliseconds(100); }
+            cursorHalo.ApplyHalo(controller.GetSettings(), Math.Max(96u, NativeMethods.GetDpiForWindow(NativeMethods.GetWindowHandle(this))) / 96.0, NativeMethods.IsPointCoveredByOtherProcess(this, cursor)); if (wasApplied != cursorHalo.IsHaloApplied) renderer.InvalidateVisual(); nextHaloCheck = DateTime.UtcNow.AddMilliseconds(100); }
         // Keeps redrawing for 0.8 seconds, a little longer than the 0.65-second effect, so the
         // last faded frame gets cleared. It also redraws while a badge is set.
         if ((DateTime.UtcNow - clickTime).TotalSeconds < 0.8 || badgeText.Length > 0)

@@ -130,7 +130,7 @@ public sealed class InkCanvas : FrameworkElement
         menu.Opened += (_, _) => NativeMethods.ReassertTopmostWindows();
         menu.IsOpen = true;
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         return menu;
     }
 
@@ -152,7 +152,7 @@ public sealed class InkCanvas : FrameworkElement
         selected.AddRange(Document.GetItems().Where(item => !item.Locked && rect.Contains(ShapeRenderer.GetBounds(item))));
         indicator = selected.Count == 1 ? selected[0] : null;
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
     }
 
     private void ClearSelection()
@@ -425,12 +425,12 @@ public sealed class InkCanvas : FrameworkElement
                 selection = new Rect(down, down);
             }
         }
-        else if (controller.GetTool() is Tool.Screenshot or Tool.Ocr)
+        else if (controller.GetTool() is Tool.Capture or Tool.Ocr)
         {
             selection = new Rect(down, down);
         }
 
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         InvalidateVisual();
     }
 
@@ -656,7 +656,7 @@ public sealed class InkCanvas : FrameworkElement
         movingOriginal = null;
         dragStarts.Clear();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -778,7 +778,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.Undo();
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -788,7 +788,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.Redo();
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -826,7 +826,7 @@ public sealed class InkCanvas : FrameworkElement
             Document.GetItems().RemoveAll(isDeletable);
             ClearSelection();
             InvalidateVisual();
-            controller.GetControlWindow().RefreshSelectionState();
+            controller.GetControlWindow().RefreshState();
             controller.MarkSettingsDirty();
             return;
         }
@@ -835,7 +835,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.GetItems().Remove(indicator);
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshSelectionState();
+        controller.GetControlWindow().RefreshState();
         controller.MarkSettingsDirty();
     }
 

@@ -131,13 +131,13 @@ public sealed class SingleInstanceApp : Application
         /// </summary>
         internal void ShowActivation()
         {
-            if (license == null || controller == null || license.IsCacheValid() || activationWindow != null)
+            if (license == null || controller == null || license.IsCacheValid || activationWindow != null)
             {
                 return;
             }
             controller.HideOverlay();
             activationWindow = new ActivationWindow(license, controller.Quit);
-            activationWindow.AddActivated(CloseActivation);
+            activationWindow.Activated += CloseActivation;
             activationWindow.Show();
         }
 
@@ -176,7 +176,7 @@ public sealed class SingleInstanceApp : Application
                     // The modal activation dialog blocks startup, and the app exits unless it
                     // leaves a valid cached license behind.
                     new ActivationWindow(license, null).ShowDialog();
-                    if (!license.IsCacheValid())
+                    if (!license.IsCacheValid)
                     {
                         application.Shutdown();
                         return;
