@@ -22,7 +22,7 @@ internal static class SignedPackageLoader
             if (Verified.Contains(runtimeIdentifier)) return;
             // The trailing separator makes the prefix check below reject sibling folders whose
             // names begin with the same text.
-            var root = Path.GetFullPath(AppStorage.DataRoot()) + Path.DirectorySeparatorChar;
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppStorage.DataRoot())) + Path.DirectorySeparatorChar;
             try
             {
                 var manifest = File.ReadAllBytes(Path.Combine(root, StringTable.GetString366()));
