@@ -126,6 +126,10 @@ public sealed class InkCanvas : FrameworkElement
             Focusable = false,
             Padding = new Thickness(0)
         });
+        // A single item can also be locked or unlocked and moved to the front or the back.
+        if (selected.Count <= 1)
+            foreach ((string text, Action run) in new (string, Action)[] { (indicator!.Locked ? StringTable.GetString685() : StringTable.GetString686(), ToggleLock), (StringTable.GetString687(), () => ChangeZOrder(true)), (StringTable.GetString688(), () => ChangeZOrder(false)) })
+                menu.Items.Add(new MenuItem { Style = (Style)FindResource(StringTable.GetString112()), Header = UiFactory.CreateButton(text, () => { menu!.IsOpen = false; run(); }), StaysOpenOnClick = true, Focusable = false, Padding = new Thickness(0) });
         // Reasserting topmost order when the popup opens keeps the overlay windows above it.
         menu.Opened += (_, _) => NativeMethods.ReassertTopmostWindows();
         menu.IsOpen = true;

@@ -403,6 +403,10 @@ public static class StringTable
     public static string GetString682() => "Green";
     public static string GetString683() => "Blue";
     public static string GetString684() => "Hex";
+    public static string GetString685() => "Unlock";
+    public static string GetString686() => "Lock";
+    public static string GetString687() => "Bring to front";
+    public static string GetString688() => "Send to back";
     public static string GetString700() => "settings.json";
     public static string GetString701() => "Screenshot saved: ";
     public static string GetString702() => "Text copied to the clipboard and to AI studio";

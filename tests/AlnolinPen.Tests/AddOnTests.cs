@@ -56,6 +56,8 @@ public class AddOnTests
         Assert.Null(LocalServerClient.CheckPrerequisites());
         using LocalServerClient client = new();
         Assert.Equal("Hello from the tests, ünïcode too", await client.CompleteAsync("Repeat the text.", "Hello from the tests, ünïcode too", None));
+        // A model's thinking block is stripped from the reply.
+        Assert.Equal("Hello", await client.CompleteAsync("Repeat the text.", "<think>\nplan it\n</think>\nHello ", None));
     }
 
     [Fact]
@@ -93,6 +95,16 @@ public class AddOnTests
         File.Delete(Path.Combine(root, "models", "offline-voice.bin"));
         InvalidOperationException error = await Assert.ThrowsAsync<InvalidOperationException>(() => SpeechRecorder.TranscribeFileAsync(wave, "en", None));
         Assert.Contains("model", error.Message);
+    }
+
+    [Fact]
+    public void FindFileSearchesSubfoldersOrThrows()
+    {
+        string folder = TestData.NewFolder(), nested = Path.Combine(folder, "bin", "tool.exe");
+        Assert.Throws<FileNotFoundException>(() => ProcessRunner.FindFile(Path.Combine(folder, "missing"), "tool.exe"));
+        Assert.Throws<FileNotFoundException>(() => ProcessRunner.FindFile(folder, "tool.exe"));
+        TestData.Write(nested, "");
+        Assert.Equal(nested, ProcessRunner.FindFile(folder, "tool.exe"));
     }
 
     [Fact]
