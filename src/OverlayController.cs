@@ -333,10 +333,8 @@ public sealed class OverlayController : IDisposable
             editor = new TextEditorWindow(this);
             editor.Closed += delegate { editor = null; };
         }
+        // ShowPage also shows, restores and activates the window.
         editor.ShowPage(page);
-        editor.Show();
-        if (editor.WindowState == WindowState.Minimized) editor.WindowState = WindowState.Normal;
-        editor.Activate();
     }
 
     public void ToggleGhostMode()
