@@ -77,6 +77,9 @@ public sealed class OverlayController : IDisposable
             var window = new TextOverlayWindow(this, screen) { Left = bounds.Left, Top = bounds.Top, Width = bounds.Width, Height = bounds.Height };
             if (settings.RememberSession) window.GetInkLayer().Document.ReplaceItems(AppStorage.LoadJson(SessionPath(screen), new List<DrawItem>()));
             overlays.Add(window);
+            // An activated overlay rises above the other topmost windows and would cover the
+            // toolbar and the editor, so they are raised over it again.
+            window.Activated += delegate { RaiseControls(); };
             window.Show();
         }
         PrimaryCanvas = ScreenOverlay();
@@ -259,22 +262,28 @@ public sealed class OverlayController : IDisposable
                 capturing = false;
                 if (shown && !hidden) toolbar!.Show();
             }
-            var path = ScreenshotPath(!ocr && settings.AskScreenshotLocation);
+            // The OCR crop is no screenshot: it goes to the temporary folder and is removed after
+            // recognition.
+            var path = ocr ? Path.Combine(AppStorage.GetDataFolder(), StringTable.GetString381(), Guid.NewGuid() + StringTable.GetString707()) : ScreenshotPath(settings.AskScreenshotLocation);
             if (path == null) return;
             bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             if (!ocr) { ReportStatus(StringTable.GetString701() + path); return; }
             ReportStatus(StringTable.GetString710());
-            var text = await TextRecognition.RecognizeTextAsync(path, CancellationToken.None);
+            string text;
+            try { text = await TextRecognition.RecognizeTextAsync(path, CancellationToken.None); }
+            finally { File.Delete(path); }
+            // The editor was minimised for the read; it comes back on AI studio whatever was read.
+            OpenTextEditor(StringTable.GetString166());
             if (string.IsNullOrWhiteSpace(text)) { ReportStatus(StringTable.GetString703()); return; }
             // The clipboard can be held by another program; the text still goes to AI studio.
             try { Clipboard.SetText(text); } catch (Exception exception) { AppStorage.LogError(exception); }
-            OpenTextEditor(StringTable.GetString166());
             editor?.SetWorkingText(text);
             ReportStatus(StringTable.GetString702());
         }
         catch (Exception exception)
         {
             AppStorage.LogError(exception);
+            if (ocr) OpenTextEditor(StringTable.GetString166());
             ReportStatus(StringTable.GetString526() + (ocr ? StringTable.GetString711() : StringTable.GetString62()) + StringTable.GetString148() + exception.Message);
         }
     }
@@ -341,7 +350,8 @@ public sealed class OverlayController : IDisposable
     {
         if (toolbar == null) return;
         if (toolbar.IsMinimized()) { ActivateOverlays(); return; }
-        ChangeTool(Tool.Mouse);
+        // Leaves the board as the Mouse button does, so no board stays over a click-through screen.
+        ClearBoardBackground();
         toolbar.SetMinimized(true);
         foreach (var window in overlays)
         {
@@ -366,6 +376,13 @@ public sealed class OverlayController : IDisposable
         toolbar.Show();
         NativeMethods.BringToTopmost(toolbar);
         toolbar.RefreshState();
+    }
+
+    private void RaiseControls()
+    {
+        if (capturing || hidden) return;
+        NativeMethods.ReassertTopmostWindows();
+        if (editor != null) NativeMethods.BringToTopmost(editor);
     }
 
     private void HideToolbar()

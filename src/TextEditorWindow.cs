@@ -115,7 +115,8 @@ public sealed class TextEditorWindow : Window
 
     private void ReadScreen()
     {
-        // The result comes back through SetWorkingText, which restores this window.
+        // The controller restores this window once the read ends, with the text through
+        // SetWorkingText when there is any.
         WindowState = WindowState.Minimized;
         controller.ChangeTool(Tool.Ocr);
         controller.ReportStatus(GetString746());
