@@ -102,8 +102,8 @@ public sealed class FloatingToolbar : Window
         {
             var button = ButtonFor(symbol, delegate
             {
-                // The Mouse button does not change the tool here; it only clears the board
-                // background.
+                // The Mouse button does not change the tool here: ClearBoardBackground clears the
+                // board background and then returns to the Mouse tool.
                 if (tool == Tool.Mouse)
                 {
                     _owner.ClearBoardBackground();
