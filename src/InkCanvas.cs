@@ -29,7 +29,7 @@ public sealed class InkCanvas : FrameworkElement
     private readonly List<DrawItem> selected = new();
 
     private readonly Dictionary<DrawItem, Point> dragStarts = new();
-    private DrawItem? current, indicator, movingOriginal;
+    private DrawItem? current, selectedItem, movingOriginal;
     private Point down;
     private bool drawing;
     private Rect? selection;
@@ -40,14 +40,14 @@ public sealed class InkCanvas : FrameworkElement
 
     public DrawItem? SelectedItem
     {
-        get => indicator;
-        private set => indicator = value;
+        get => selectedItem;
+        private set => selectedItem = value;
     }
 
     /// <summary>True while platform context menu is visible.</summary>
     internal bool IsMenuOpen => menu?.IsOpen ?? false;
 
-    private bool UsesToolbarContextMenu()
+    private bool IsDrawingTool()
     {
         Tool t = controller.GetTool();
         return t is Tool.Pen or Tool.Highlighter or Tool.Line or Tool.Arrow or Tool.Rectangle or Tool.Ellipse;
@@ -56,7 +56,7 @@ public sealed class InkCanvas : FrameworkElement
     private bool AllowsObjectSelection()
     {
         return GuidesShown &&
-            (UsesToolbarContextMenu() ||
+            (IsDrawingTool() ||
             controller.GetTool() is Tool.Select or Tool.Mouse);
     }
 
@@ -70,8 +70,8 @@ public sealed class InkCanvas : FrameworkElement
         {
             // The handle only shows when selection is allowed and either a multi-selection exists
             // or a single unlocked item is selected.
-            if (!AllowsObjectSelection() || selected.Count <= 1 && (indicator == null || indicator.Locked)) return Rect.Empty;
-            var bounds = selected.Count > 1 ? SelectionBounds() : ShapeRenderer.GetBounds(indicator!);
+            if (!AllowsObjectSelection() || selected.Count <= 1 && (selectedItem == null || selectedItem.Locked)) return Rect.Empty;
+            var bounds = selected.Count > 1 ? SelectionBounds() : ShapeRenderer.GetBounds(selectedItem!);
             if (bounds.IsEmpty) return Rect.Empty;
             // The 24×24 button sits 8 px right of and 28 px above the selection bounds. It is
             // clamped to stay at least 2 px inside the canvas, and the Max(2, …) keeps the clamp
@@ -94,7 +94,7 @@ public sealed class InkCanvas : FrameworkElement
             var item = Document.GetItems().LastOrDefault(i => ShapeRenderer.HitTest(i, p, 8));
             if (item == null) return null;
             ClearSelection();
-            indicator = item;
+            selectedItem = item;
         }
 
         menu = new ContextMenu
@@ -116,7 +116,7 @@ public sealed class InkCanvas : FrameworkElement
             },
             StringTable.GetString111());
         // Locked single items stay visible in the menu but cannot be deleted.
-        deleteButton.IsEnabled = selected.Count > 1 || (indicator != null && !indicator.Locked);
+        deleteButton.IsEnabled = selected.Count > 1 || (selectedItem != null && !selectedItem.Locked);
         deleteButton.Foreground = ShapeRenderer.CreateBrush(StringTable.GetString5());
         menu.Items.Add(new MenuItem
         {
@@ -128,7 +128,7 @@ public sealed class InkCanvas : FrameworkElement
         });
         // A single item can also be locked or unlocked and moved to the front or the back.
         if (selected.Count <= 1)
-            foreach ((string text, Action run) in new (string, Action)[] { (indicator!.Locked ? StringTable.GetString685() : StringTable.GetString686(), ToggleLock), (StringTable.GetString687(), () => ChangeZOrder(true)), (StringTable.GetString688(), () => ChangeZOrder(false)) })
+            foreach ((string text, Action run) in new (string, Action)[] { (selectedItem!.Locked ? StringTable.GetString685() : StringTable.GetString686(), ToggleLock), (StringTable.GetString687(), () => ChangeZOrder(true)), (StringTable.GetString688(), () => ChangeZOrder(false)) })
                 menu.Items.Add(new MenuItem { Style = (Style)FindResource(StringTable.GetString112()), Header = UiFactory.CreateButton(text, () => { menu!.IsOpen = false; run(); }), StaysOpenOnClick = true, Focusable = false, Padding = new Thickness(0) });
         // Reasserting topmost order when the popup opens keeps the overlay windows above it.
         menu.Opened += (_, _) => NativeMethods.ReassertTopmostWindows();
@@ -151,17 +151,17 @@ public sealed class InkCanvas : FrameworkElement
     public void SelectInRect(Rect rect)
     {
         selected.Clear();
-        // Only unlocked items that lie entirely inside the rectangle are selected. The single-item
-        // indicator is set only when exactly one item matched.
+        // Only unlocked items that lie entirely inside the rectangle are selected. The single
+        // selected item is set only when exactly one item matched.
         selected.AddRange(Document.GetItems().Where(item => !item.Locked && rect.Contains(ShapeRenderer.GetBounds(item))));
-        indicator = selected.Count == 1 ? selected[0] : null;
+        selectedItem = selected.Count == 1 ? selected[0] : null;
         InvalidateVisual();
         controller.GetControlWindow().RefreshState();
     }
 
     private void ClearSelection()
     {
-        indicator = null;
+        selectedItem = null;
         selected.Clear();
         dragStarts.Clear();
     }
@@ -237,16 +237,16 @@ public sealed class InkCanvas : FrameworkElement
         if (selected.Count > 1 && AllowsObjectSelection())
             dc.DrawRectangle(null, new Pen(UiFactory.AccentBrush, 1.5) { DashStyle = DashStyles.Dash }, SelectionBounds());
 
-        if (indicator != null && AllowsObjectSelection())
+        if (selectedItem != null && AllowsObjectSelection())
         {
-            dc.PushTransform(new TranslateTransform(indicator.X, indicator.Y));
-            dc.PushTransform(new RotateTransform(indicator.Angle, indicator.W / 2, indicator.H / 2));
-            var c = ShapeRenderer.CreateBrush(indicator.Locked ? StringTable.GetString117() : StringTable.GetString116());
+            dc.PushTransform(new TranslateTransform(selectedItem.X, selectedItem.Y));
+            dc.PushTransform(new RotateTransform(selectedItem.Angle, selectedItem.W / 2, selectedItem.H / 2));
+            var c = ShapeRenderer.CreateBrush(selectedItem.Locked ? StringTable.GetString117() : StringTable.GetString116());
             var pen = new Pen(c, 1.5) { DashStyle = DashStyles.Dash };
-            dc.DrawRectangle(null, pen, new Rect(-5, -5, indicator.W + 10, indicator.H + 10));
-            dc.DrawRectangle(c, null, new Rect(indicator.W - 5, indicator.H - 5, 10, 10));
-            dc.DrawLine(new Pen(c, 1), new Point(indicator.W / 2, -5), new Point(indicator.W / 2, -24));
-            dc.DrawEllipse(c, null, new Point(indicator.W / 2, -24), 6, 6);
+            dc.DrawRectangle(null, pen, new Rect(-5, -5, selectedItem.W + 10, selectedItem.H + 10));
+            dc.DrawRectangle(c, null, new Rect(selectedItem.W - 5, selectedItem.H - 5, 10, 10));
+            dc.DrawLine(new Pen(c, 1), new Point(selectedItem.W / 2, -5), new Point(selectedItem.W / 2, -24));
+            dc.DrawEllipse(c, null, new Point(selectedItem.W / 2, -24), 6, 6);
             dc.Pop();
             dc.Pop();
         }
@@ -278,8 +278,8 @@ public sealed class InkCanvas : FrameworkElement
             Document.GetItems().RemoveAll(item => item.Expires < DateTime.UtcNow);
             // Drops selected references to items that no longer exist, so later deletes and moves
             // cannot touch them.
-            selected.RemoveAll(isRemoved);
-            if (indicator != null && !Document.GetItems().Contains(indicator)) indicator = null;
+            selected.RemoveAll(IsRemoved);
+            if (selectedItem != null && !Document.GetItems().Contains(selectedItem)) selectedItem = null;
             InvalidateVisual();
         }
     }
@@ -349,28 +349,28 @@ public sealed class InkCanvas : FrameworkElement
 
         // A press inside a multi-selection's bounds drags the whole group, and the start positions
         // are recorded for each item.
-        bool editing = UsesToolbarContextMenu() || controller.GetTool() is Tool.Mouse or Tool.Select;
+        bool editing = IsDrawingTool() || controller.GetTool() is Tool.Mouse or Tool.Select;
         if (editing && selected.Count > 1 && SelectionBounds().Contains(down))
         {
             foreach (DrawItem item in selected) dragStarts[item] = new Point(item.X, item.Y);
         }
-        else if (UsesToolbarContextMenu())
+        else if (IsDrawingTool())
         {
             handle = StringTable.GetString113();
             bool resizeHit = false;
 
-            if (indicator != null && !indicator.Locked)
+            if (selectedItem != null && !selectedItem.Locked)
             {
-                Point local = ShapeRenderer.ToLocalPoint(indicator, down);
+                Point local = ShapeRenderer.ToLocalPoint(selectedItem, down);
                 // The hit radius is 14 px for the rotate knob drawn at (W/2, -24) and 16 px for
                 // the resize square at the bottom-right corner, both measured in the item's
                 // rotated local space.
-                if ((local - new Point(indicator.W / 2, -24)).Length < 14)
+                if ((local - new Point(selectedItem.W / 2, -24)).Length < 14)
                 {
                     handle = StringTable.GetString118();
                     resizeHit = true;
                 }
-                else if ((local - new Point(indicator.W, indicator.H)).Length < 16)
+                else if ((local - new Point(selectedItem.W, selectedItem.H)).Length < 16)
                 {
                     handle = StringTable.GetString119();
                     resizeHit = true;
@@ -380,14 +380,14 @@ public sealed class InkCanvas : FrameworkElement
             // Pressing a handle or the selected item itself starts a move or transform from a
             // snapshot. Anything else clears the selection and starts a new stroke, while
             // remembering any item under the pointer.
-            if (indicator != null && !indicator.Locked && (resizeHit || ShapeRenderer.HitTest(indicator, down, 8)))
+            if (selectedItem != null && !selectedItem.Locked && (resizeHit || ShapeRenderer.HitTest(selectedItem, down, 8)))
             {
-                movingOriginal = indicator.Clone();
+                movingOriginal = selectedItem.Clone();
             }
             else
             {
                 ClearSelection();
-                highlighted = Document.GetItems().LastOrDefault(containsPoint);
+                highlighted = Document.GetItems().LastOrDefault(IsUnderPointer);
                 current = CreateItem(down, 0.5f);
             }
         }
@@ -405,26 +405,26 @@ public sealed class InkCanvas : FrameworkElement
         {
             handle = StringTable.GetString113();
             selected.Clear();
-            if (indicator != null)
+            if (selectedItem != null)
             {
-                Point local = ShapeRenderer.ToLocalPoint(indicator, down);
-                if ((local - new Point(indicator.W / 2, -24)).Length < 14)
+                Point local = ShapeRenderer.ToLocalPoint(selectedItem, down);
+                if ((local - new Point(selectedItem.W / 2, -24)).Length < 14)
                     handle = StringTable.GetString118();
-                else if ((local - new Point(indicator.W, indicator.H)).Length < 16)
+                else if ((local - new Point(selectedItem.W, selectedItem.H)).Length < 16)
                     handle = StringTable.GetString119();
                 else
-                    indicator = Document.GetItems().LastOrDefault(selectedPoint);
+                    selectedItem = Document.GetItems().LastOrDefault(IsUnderPointer);
             }
             else
             {
-                indicator = Document.GetItems().LastOrDefault(isHit);
+                selectedItem = Document.GetItems().LastOrDefault(IsUnderPointer);
             }
 
-            if (indicator != null && !indicator.Locked)
+            if (selectedItem != null && !selectedItem.Locked)
             {
-                movingOriginal = indicator.Clone();
+                movingOriginal = selectedItem.Clone();
             }
-            else if (indicator == null && controller.GetTool() == Tool.Select)
+            else if (selectedItem == null && controller.GetTool() == Tool.Select)
             {
                 selection = new Rect(down, down);
             }
@@ -463,7 +463,7 @@ public sealed class InkCanvas : FrameworkElement
 
         // Over an existing item, nothing is drawn until the pointer passes the click threshold. On
         // release without moving, that item becomes selected instead.
-        if (UsesToolbarContextMenu() && highlighted != null && !moved)
+        if (IsDrawingTool() && highlighted != null && !moved)
         {
             return;
         }
@@ -498,9 +498,9 @@ public sealed class InkCanvas : FrameworkElement
                         // With Shift held, the box becomes a square on the longer side and keeps
                         // the drag direction. For dx=30, dy=-10 the corner lands at (down.X+30,
                         // down.Y-30).
-                        double size = Math.Max(System.Math.Abs(dx), System.Math.Abs(dy));
-                        point = new Point(down.X + System.Math.Sign(dx) * size,
-                            down.Y + System.Math.Sign(dy) * size);
+                        double size = Math.Max(Math.Abs(dx), Math.Abs(dy));
+                        point = new Point(down.X + Math.Sign(dx) * size,
+                            down.Y + Math.Sign(dy) * size);
                     }
                 }
                 // Shape tools keep only a start and end point, replaced on every move.
@@ -529,25 +529,25 @@ public sealed class InkCanvas : FrameworkElement
                 }
             }
         }
-        else if ((UsesToolbarContextMenu() || controller.GetTool() is Tool.Mouse or Tool.Select) &&
-                 indicator != null && !indicator.Locked && movingOriginal != null)
+        else if ((IsDrawingTool() || controller.GetTool() is Tool.Mouse or Tool.Select) &&
+                 selectedItem != null && !selectedItem.Locked && movingOriginal != null)
         {
             if (!moved) return;
-            if (handle == StringTable.GetString113()) SyncSelection(new[] { indicator });
+            if (handle == StringTable.GetString113()) SyncSelection(new[] { selectedItem });
             else MarkDocumentModified();
             if (handle == StringTable.GetString113())
             {
-                indicator.X = movingOriginal.X + point.X - down.X;
-                indicator.Y = movingOriginal.Y + point.Y - down.Y;
+                selectedItem.X = movingOriginal.X + point.X - down.X;
+                selectedItem.Y = movingOriginal.Y + point.Y - down.Y;
             }
             else if (handle == StringTable.GetString118())
             {
                 // The rotate knob sits above the centre, and pointing straight up gives an Atan2
                 // angle of -90°. Adding 90 makes that position read as 0°.
-                indicator.Angle = Math.Atan2(point.Y - (indicator.Y + indicator.H / 2),
-                    point.X - (indicator.X + indicator.W / 2)) * 180 / Math.PI + 90;
+                selectedItem.Angle = Math.Atan2(point.Y - (selectedItem.Y + selectedItem.H / 2),
+                    point.X - (selectedItem.X + selectedItem.W / 2)) * 180 / Math.PI + 90;
                 // With Shift held, the angle snaps to 15° steps, so 52° becomes 45°.
-                if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) indicator.Angle = Math.Round(indicator.Angle / 15) * 15;
+                if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) selectedItem.Angle = Math.Round(selectedItem.Angle / 15) * 15;
             }
             else
             {
@@ -556,20 +556,20 @@ public sealed class InkCanvas : FrameworkElement
                 // space, relative to the size at grab time. It is clamped to 0.05–20, and the
                 // Max(1, …) guards against division by zero. Dragging to local x=150 on a 100-wide
                 // item gives sx=1.5.
-                double sx = global::System.Math.Clamp(local.X / Math.Max(1, movingOriginal.W), 0.05, 20);
-                double sy = global::System.Math.Clamp(local.Y / Math.Max(1, movingOriginal.H), 0.05, 20);
+                double sx = Math.Clamp(local.X / Math.Max(1, movingOriginal.W), 0.05, 20);
+                double sy = Math.Clamp(local.Y / Math.Max(1, movingOriginal.H), 0.05, 20);
                 // Without Shift, both axes take the larger factor, so the aspect ratio is kept.
                 // Shift allows independent stretching.
-                if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) sx = sy = global::System.Math.Max(sx, sy);
+                if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) sx = sy = Math.Max(sx, sy);
                 // Scaling always starts from movingOriginal, not the live item, so errors do not
                 // build up between mouse moves. The size never drops below 10.
-                indicator.W = Math.Max(10, movingOriginal.W * sx);
-                indicator.H = Math.Max(10, movingOriginal.H * sy);
-                indicator.Points = movingOriginal.Points.Select(p =>
+                selectedItem.W = Math.Max(10, movingOriginal.W * sx);
+                selectedItem.H = Math.Max(10, movingOriginal.H * sy);
+                selectedItem.Points = movingOriginal.Points.Select(p =>
                     new InkPoint { X = p.X * sx, Y = p.Y * sy, Pressure = p.Pressure }).ToList();
                 // For this kind the Size value also scales with the horizontal factor.
-                if (indicator.Kind == StringTable.GetString67()) indicator.Size = movingOriginal.Size * sx;
-                indicator.Cached = null;
+                if (selectedItem.Kind == StringTable.GetString67()) selectedItem.Size = movingOriginal.Size * sx;
+                selectedItem.Cached = null;
             }
         }
         else if (selection is not null)
@@ -587,10 +587,10 @@ public sealed class InkCanvas : FrameworkElement
     {
         base.OnMouseUp(e);
         if (e.ChangedButton != MouseButton.Left) return;
-        await FinishOcrSelectionAsync(e.GetPosition(this));
+        await EndPointerInteractionAsync(e.GetPosition(this));
     }
 
-    internal async Task FinishOcrSelectionAsync(Point position)
+    internal async Task EndPointerInteractionAsync(Point position)
     {
 
         if (!drawing) return;
@@ -604,12 +604,12 @@ public sealed class InkCanvas : FrameworkElement
 
         // A click without drag using a shape tool produces no item. Pen and highlighter keep a
         // single-point dot.
-        if (UsesToolbarContextMenu() && !moved)
+        if (IsDrawingTool() && !moved)
         {
             if (highlighted != null)
             {
                 current = null;
-                indicator = highlighted;
+                selectedItem = highlighted;
             }
             else if (controller.GetTool() is not (Tool.Pen or Tool.Highlighter))
             {
@@ -677,11 +677,11 @@ public sealed class InkCanvas : FrameworkElement
 
     protected override void OnMouseWheel(MouseWheelEventArgs e)
     {
-        if (controller.GetTool() == Tool.Select && indicator != null && !indicator.Locked)
+        if (controller.GetTool() == Tool.Select && selectedItem != null && !selectedItem.Locked)
         {
             // Each wheel notch adds its own checkpoint and rotates by 5°.
             Document.Checkpoint();
-            indicator.Angle += e.Delta > 0 ? 5 : -5;
+            selectedItem.Angle += e.Delta > 0 ? 5 : -5;
             InvalidateVisual();
             controller.MarkSettingsDirty();
         }
@@ -709,12 +709,12 @@ public sealed class InkCanvas : FrameworkElement
         }
         else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.Z)
         {
-            ClearAllInk();
+            Undo();
             e.Handled = true;
         }
         else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.Y)
         {
-            ClearUnlocked();
+            Redo();
             e.Handled = true;
         }
         else if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && e.Key == Key.D)
@@ -776,7 +776,7 @@ public sealed class InkCanvas : FrameworkElement
         InvalidateVisual();
     }
 
-    public void ClearAllInk()
+    public void Undo()
     {
         ResetTransientState();
         Document.Undo();
@@ -786,7 +786,7 @@ public sealed class InkCanvas : FrameworkElement
         controller.MarkSettingsDirty();
     }
 
-    public void ClearUnlocked()
+    public void Redo()
     {
         ResetTransientState();
         Document.Redo();
@@ -812,10 +812,10 @@ public sealed class InkCanvas : FrameworkElement
     public void SetSelectedColor(string color)
     {
         // Items of this kind are not recoloured. Locked items are also left unchanged.
-        if (indicator == null || indicator.Locked || indicator.Kind == StringTable.GetString68()) return;
+        if (selectedItem == null || selectedItem.Locked || selectedItem.Kind == StringTable.GetString68()) return;
         Document.Checkpoint();
-        indicator.Color = color;
-        indicator.Cached = null;
+        selectedItem.Color = color;
+        selectedItem.Cached = null;
         InvalidateVisual();
         controller.MarkSettingsDirty();
     }
@@ -827,16 +827,16 @@ public sealed class InkCanvas : FrameworkElement
         {
             Document.Checkpoint();
             // Removes every unlocked member of the multi-selection. Locked members stay.
-            Document.GetItems().RemoveAll(isDeletable);
+            Document.GetItems().RemoveAll(IsDeletable);
             ClearSelection();
             InvalidateVisual();
             controller.GetControlWindow().RefreshState();
             controller.MarkSettingsDirty();
             return;
         }
-        if (indicator == null || indicator.Locked) return;
+        if (selectedItem == null || selectedItem.Locked) return;
         Document.Checkpoint();
-        Document.GetItems().Remove(indicator);
+        Document.GetItems().Remove(selectedItem);
         ClearSelection();
         InvalidateVisual();
         controller.GetControlWindow().RefreshState();
@@ -845,35 +845,35 @@ public sealed class InkCanvas : FrameworkElement
 
     public void DuplicateSelected()
     {
-        if (indicator == null) return;
+        if (selectedItem == null) return;
         Document.Checkpoint();
-        DrawItem clone = indicator.Clone();
+        DrawItem clone = selectedItem.Clone();
         // The copy gets a new Id and a 20 px offset, so it does not sit exactly on the source. It
         // then becomes the selection.
         clone.Id = Guid.NewGuid(); clone.X += 20; clone.Y += 20;
         Document.GetItems().Add(clone);
-        indicator = clone;
+        selectedItem = clone;
         InvalidateVisual();
         controller.MarkSettingsDirty();
     }
 
     public void ToggleLock()
     {
-        if (indicator == null) return;
+        if (selectedItem == null) return;
         Document.Checkpoint();
-        indicator.Locked = !indicator.Locked;
+        selectedItem.Locked = !selectedItem.Locked;
         InvalidateVisual();
         controller.MarkSettingsDirty();
     }
 
     public void ChangeZOrder(bool front)
     {
-        if (indicator == null) return;
+        if (selectedItem == null) return;
         Document.Checkpoint();
-        Document.GetItems().Remove(indicator);
+        Document.GetItems().Remove(selectedItem);
         // List order is draw order: the end of the list is front and index 0 is back.
-        if (front) Document.GetItems().Add(indicator);
-        else Document.GetItems().Insert(0, indicator);
+        if (front) Document.GetItems().Add(selectedItem);
+        else Document.GetItems().Insert(0, selectedItem);
         InvalidateVisual();
         controller.MarkSettingsDirty();
     }
@@ -883,14 +883,12 @@ public sealed class InkCanvas : FrameworkElement
         ClearSelection();
         Document.Checkpoint();
         Document.GetItems().Add(item);
-        indicator = item;
+        selectedItem = item;
         InvalidateVisual();
         controller.MarkSettingsDirty();
     }
-    private bool isRemoved(DrawItem item) => !Document.GetItems().Contains(item);
-    private bool containsPoint(DrawItem item) => ShapeRenderer.HitTest(item, down, 8);
-    private bool selectedPoint(DrawItem item) => ShapeRenderer.HitTest(item, down, 8);
-    private bool isHit(DrawItem item) => ShapeRenderer.HitTest(item, down, 8);
-    private bool isDeletable(DrawItem item) => selected.Contains(item) && !item.Locked;
+    private bool IsRemoved(DrawItem item) => !Document.GetItems().Contains(item);
+    private bool IsUnderPointer(DrawItem item) => ShapeRenderer.HitTest(item, down, 8);
+    private bool IsDeletable(DrawItem item) => selected.Contains(item) && !item.Locked;
 
 }

@@ -206,9 +206,8 @@ public sealed class OverlayController : IDisposable
     public void PickColorFromWindow(Window owner) => UiFactory.ShowTextDialog(owner, settings.Color, SetPenColor);
     public void PickHaloColorFromWindow(Window owner) => UiFactory.ShowTextDialog(owner, settings.HaloColor, SetHaloColor);
 
-    // The canvas names them ClearAllInk and ClearUnlocked; they are its undo and redo.
-    public void UndoStroke() => PrimaryCanvas?.GetInkLayer().ClearAllInk();
-    public void RedoStroke() => PrimaryCanvas?.GetInkLayer().ClearUnlocked();
+    public void UndoStroke() => PrimaryCanvas?.GetInkLayer().Undo();
+    public void RedoStroke() => PrimaryCanvas?.GetInkLayer().Redo();
 
     public void ClearBoard()
     {
