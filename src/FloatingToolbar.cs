@@ -192,9 +192,9 @@ public sealed class FloatingToolbar : Window
         _menu.AddItem(StringTable.GetString471(), delegate { _owner.OpenTextEditor(StringTable.GetString74()); });
         _menu.AddItem(StringTable.GetString472(), delegate { _owner.OpenTextEditor(StringTable.GetString168()); });
         _menu.AddSeparator();
-        // The fading setting is flipped inside RemoveStatusChanged; RefreshState then updates this
+        // The fading setting is flipped inside ChangeSettings; RefreshState then updates this
         // button's caption.
-        _fadingButton = _menu.AddItem(StringTable.GetString199(), delegate { _owner.RemoveStatusChanged(delegate { _owner.GetSettings().Fading = !_owner.GetSettings().Fading; }); });
+        _fadingButton = _menu.AddItem(StringTable.GetString199(), delegate { _owner.ChangeSettings(delegate { _owner.GetSettings().Fading = !_owner.GetSettings().Fading; }); });
         _menu.AddItem(StringTable.GetString44(), delegate { _owner.OpenTextEditor(StringTable.GetString44()); });
         _menu.AddItem(StringTable.GetString473(), _owner.SaveSettings);
         _menu.AddSeparator();
@@ -525,7 +525,7 @@ public sealed class FloatingToolbar : Window
             if (tool == Tool.Mouse)
             {
                 _owner.GetSettings().HaloSize = _slider.Value;
-                _owner.GetCaptionWindow().RequestRedraw();
+                _owner.GetHaloWindow().RequestRedraw();
                 _owner.MarkSettingsDirty();
             }
             else if (tool == Tool.Text || tool == Tool.Emoji) { _owner.GetSettings().TextSize = _slider.Value; _owner.MarkSettingsDirty(); }

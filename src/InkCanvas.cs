@@ -134,7 +134,7 @@ public sealed class InkCanvas : FrameworkElement
         menu.Opened += (_, _) => NativeMethods.ReassertTopmostWindows();
         menu.IsOpen = true;
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         return menu;
     }
 
@@ -156,7 +156,7 @@ public sealed class InkCanvas : FrameworkElement
         selected.AddRange(Document.GetItems().Where(item => !item.Locked && rect.Contains(ShapeRenderer.GetBounds(item))));
         selectedItem = selected.Count == 1 ? selected[0] : null;
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
     }
 
     private void ClearSelection()
@@ -434,7 +434,7 @@ public sealed class InkCanvas : FrameworkElement
             selection = new Rect(down, down);
         }
 
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         InvalidateVisual();
     }
 
@@ -660,7 +660,7 @@ public sealed class InkCanvas : FrameworkElement
         movingOriginal = null;
         dragStarts.Clear();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -782,7 +782,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.Undo();
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -792,7 +792,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.Redo();
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         controller.MarkSettingsDirty();
     }
 
@@ -830,7 +830,7 @@ public sealed class InkCanvas : FrameworkElement
             Document.GetItems().RemoveAll(IsDeletable);
             ClearSelection();
             InvalidateVisual();
-            controller.GetControlWindow().RefreshState();
+            controller.GetToolbar().RefreshState();
             controller.MarkSettingsDirty();
             return;
         }
@@ -839,7 +839,7 @@ public sealed class InkCanvas : FrameworkElement
         Document.GetItems().Remove(selectedItem);
         ClearSelection();
         InvalidateVisual();
-        controller.GetControlWindow().RefreshState();
+        controller.GetToolbar().RefreshState();
         controller.MarkSettingsDirty();
     }
 

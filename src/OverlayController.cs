@@ -44,8 +44,8 @@ public sealed class OverlayController : IDisposable
 
     public PenSettings GetSettings() => settings;
     public Tool GetTool() => tool;
-    public FloatingToolbar GetControlWindow() => toolbar!;
-    public CursorHaloWindow GetCaptionWindow() => halo!;
+    public FloatingToolbar GetToolbar() => toolbar!;
+    public CursorHaloWindow GetHaloWindow() => halo!;
     public bool GetIsQuitting() => quitting;
     public bool GetIsCapturing() => capturing;
     public bool GetIsHidden() => hidden;
@@ -126,7 +126,7 @@ public sealed class OverlayController : IDisposable
         else if (name == StringTable.GetString54()) RedoStroke();
         else if (name == StringTable.GetString55())
         {
-            RemoveStatusChanged(delegate { settings.Fading = !settings.Fading; });
+            ChangeSettings(delegate { settings.Fading = !settings.Fading; });
             ReportStatus(settings.Fading ? StringTable.GetString517() : StringTable.GetString516());
         }
         else if (name == StringTable.GetString56()) ClearBoard();
@@ -171,7 +171,7 @@ public sealed class OverlayController : IDisposable
         toolbar?.RefreshState();
     }
 
-    public void RemoveStatusChanged(Action change)
+    public void ChangeSettings(Action change)
     {
         change();
         toolbar?.RefreshState();
@@ -203,8 +203,8 @@ public sealed class OverlayController : IDisposable
         MarkSettingsDirty();
     }
 
-    public void PickColorFromWindow(Window owner) => UiFactory.ShowTextDialog(owner, settings.Color, SetPenColor);
-    public void PickHaloColorFromWindow(Window owner) => UiFactory.ShowTextDialog(owner, settings.HaloColor, SetHaloColor);
+    public void PickColorFromWindow(Window owner) => UiFactory.ShowColorDialog(owner, settings.Color, SetPenColor);
+    public void PickHaloColorFromWindow(Window owner) => UiFactory.ShowColorDialog(owner, settings.HaloColor, SetHaloColor);
 
     public void UndoStroke() => PrimaryCanvas?.GetInkLayer().Undo();
     public void RedoStroke() => PrimaryCanvas?.GetInkLayer().Redo();

@@ -230,7 +230,7 @@ public sealed class CursorHaloWindow : W.Window
     /// Setting positioned to false makes the next tick move the window and repaint, even if the
     /// cursor is still.
     /// </summary>
-    public void ShowImage(string psText) { badgeText = psText; badgeUntil = DateTime.UtcNow.AddSeconds(3); positioned = false; }
+    public void ShowBadge(string text) { badgeText = text; badgeUntil = DateTime.UtcNow.AddSeconds(3); positioned = false; }
     public void RequestRedraw() { positioned = false; renderer.InvalidateVisual(); }
 
     private void UpdateFrame()

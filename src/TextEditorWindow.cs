@@ -211,7 +211,7 @@ public sealed class TextEditorWindow : Window
     {
         controller.SetStamp(value);
         controller.ChangeTool(Tool.Emoji);
-        if (controller.GetSettings().EmojiMode == GetString676()) controller.GetCaptionWindow().ShowImage(value);
+        if (controller.GetSettings().EmojiMode == GetString676()) controller.GetHaloWindow().ShowBadge(value);
         Build();
     }
 
@@ -265,7 +265,7 @@ public sealed class TextEditorWindow : Window
         rules.Children.Add(CreateButton(GetString764(), () => { s.Rules.Add(new ReactionRule()); controller.MarkSettingsDirty(); Build(); }));
 
         WrapPanel manual = new();
-        foreach (string emoji in s.Emojis) manual.Children.Add(EmojiButton(emoji, () => controller.GetCaptionWindow().ShowImage(emoji)));
+        foreach (string emoji in s.Emojis) manual.Children.Add(EmojiButton(emoji, () => controller.GetHaloWindow().ShowBadge(emoji)));
         StackPanel panel = new();
         panel.Children.Add(CreateSection(GetString168(), listening.ToArray()));
         panel.Children.Add(CreateSection(GetString761(), rules));
@@ -298,13 +298,13 @@ public sealed class TextEditorWindow : Window
         if (heardBlock != null) heardBlock.Text = text;
         PenSettings s = controller.GetSettings();
         ReactionRule? rule = s.Rules.FirstOrDefault(r => r.Reaction.Length > 0 && r.Keywords.Split(GetString766(), StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Any(k => text.Contains(k, StringComparison.OrdinalIgnoreCase)));
-        if (rule != null) { controller.GetCaptionWindow().ShowImage(rule.Reaction); return; }
+        if (rule != null) { controller.GetHaloWindow().ShowBadge(rule.Reaction); return; }
         if (reacting || s.Emojis.Count == 0 || LocalServerClient.CheckPrerequisites() != null) return;
         reacting = true;
         try
         {
             string reply = await ai.CompleteAsync(GetString767() + string.Join(GetString28(), s.Emojis), text, closing.Token);
-            if (!closed && s.Emojis.Contains(reply)) controller.GetCaptionWindow().ShowImage(reply);
+            if (!closed && s.Emojis.Contains(reply)) controller.GetHaloWindow().ShowBadge(reply);
         }
         catch (Exception ex)
         {
@@ -322,8 +322,8 @@ public sealed class TextEditorWindow : Window
         // the halo.
         void Change(Action change, bool halo)
         {
-            controller.RemoveStatusChanged(change);
-            if (halo) controller.GetCaptionWindow().RequestRedraw();
+            controller.ChangeSettings(change);
+            if (halo) controller.GetHaloWindow().RequestRedraw();
         }
         CheckBox Check(string text, bool value, Action<bool> set, bool halo = false) => CreateCheckBox(text, value, v => Change(() => set(v), halo));
         FrameworkElement Slide(string text, double min, double max, double value, Action<double> set, bool halo = false) => CreateSlider(text, min, max, value, v => Change(() => set(v), halo));
@@ -337,8 +337,8 @@ public sealed class TextEditorWindow : Window
             styles.Children.Add(button);
         }
         ComboBox effect = CreateComboBox(new[] { GetString127(), GetString282(), GetString283(), GetString284(), GetString285(), GetString286() }, s.ClickEffect, v => Change(() => s.ClickEffect = v, true));
-        Button haloColor = CreateButton(GetString515() + GetString27() + s.HaloColor, () => ShowTextDialog(this, s.HaloColor, c => { controller.SetHaloColor(c); controller.GetCaptionWindow().RequestRedraw(); Build(); }));
-        Button penColor = CreateButton(GetString514() + GetString27() + s.Color, () => ShowTextDialog(this, s.Color, c => { controller.SetPenColor(c); Build(); }));
+        Button haloColor = CreateButton(GetString515() + GetString27() + s.HaloColor, () => ShowColorDialog(this, s.HaloColor, c => { controller.SetHaloColor(c); controller.GetHaloWindow().RequestRedraw(); Build(); }));
+        Button penColor = CreateButton(GetString514() + GetString27() + s.Color, () => ShowColorDialog(this, s.Color, c => { controller.SetPenColor(c); Build(); }));
         Button cursorImage = CreateButton(GetString794(), () => { if (PickImage() is string path) { Change(() => s.CursorImage = path, true); Build(); } });
         Button clearImage = CreateButton(GetString56(), () => { Change(() => s.CursorImage = GetString33(), true); Build(); });
 
@@ -399,7 +399,7 @@ public sealed class TextEditorWindow : Window
         // message) instead of stored.
         try { new KeyGestureConverter().ConvertFromInvariantString(gesture); }
         catch { throw new InvalidOperationException(name + GetString149()); }
-        controller.RemoveStatusChanged(() => s.Hotkeys[name] = gesture);
+        controller.ChangeSettings(() => s.Hotkeys[name] = gesture);
         controller.RegisterHotkeys();
         Build();
     }

@@ -280,7 +280,7 @@ public static class UiFactory
     /// Shows the colour picker modally and calls onAccepted only when the picker reports
     /// acceptance.
     /// </summary>
-    public static void ShowTextDialog(Window owner, string initialValue, Action<string> onAccepted)
+    public static void ShowColorDialog(Window owner, string initialValue, Action<string> onAccepted)
     {
         ColorPickerWindow pickerWindow = new ColorPickerWindow(owner, initialValue);
         if (pickerWindow.ShowDialog() == true)
