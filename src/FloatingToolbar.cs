@@ -41,7 +41,7 @@ public sealed class FloatingToolbar : Window
     {
         _owner = owner;
         Title = StringTable.GetString11();
-        Icon = (ImageSource)_owner.GetOverlayIcon();
+        Icon = _owner.GetOverlayIcon();
         Width = 92;
         SizeToContent = SizeToContent.Height;
         // Leaves 24 pixels under the work area height; taller content scrolls in the ScrollViewer.
@@ -77,7 +77,7 @@ public sealed class FloatingToolbar : Window
         _tools = new StackPanel();
         _logo = new Image
         {
-            Source = (ImageSource)_owner.GetOverlayIcon(),
+            Source = _owner.GetOverlayIcon(),
             Width = 44,
             Height = 44,
             Cursor = Cursors.SizeAll,
@@ -202,9 +202,9 @@ public sealed class FloatingToolbar : Window
 
         var bottomGrid = new UniformGrid { Columns = 2 };
         // Declared first so the click delegate can refer to the button it belongs to.
-        Button menuToggleButton = null;
-        menuToggleButton = ButtonFor(StringTable.GetString201(), delegate { OpenMenu(_boardMenu, menuToggleButton); }, StringTable.GetString474());
-        bottomGrid.Children.Add(menuToggleButton);
+        Button boardButton = null;
+        boardButton = ButtonFor(StringTable.GetString201(), delegate { OpenMenu(_boardMenu, boardButton); }, StringTable.GetString474());
+        bottomGrid.Children.Add(boardButton);
         var moreButton = ButtonFor(StringTable.GetString475(), delegate { Toggle(); }, StringTable.GetString476());
         bottomGrid.Children.Add(moreButton);
         _tools.Children.Add(bottomGrid);
@@ -402,7 +402,7 @@ public sealed class FloatingToolbar : Window
             var tool = _owner.GetTool();
             // The label prefix picks one of four modes: Mouse halo, text and emoji, eraser, or
             // pen.
-            prefix = tool == Tool.Text || tool == Tool.Emoji ? StringTable.GetString509() : _owner.GetTool() == Tool.Eraser ? StringTable.GetString508() : StringTable.GetString507();
+            prefix = tool == Tool.Text || tool == Tool.Emoji ? StringTable.GetString509() : tool == Tool.Eraser ? StringTable.GetString508() : StringTable.GetString507();
         }
         _sizeLabel.Text = prefix + Math.Round(_slider.Value) + StringTable.GetString510();
     }
@@ -413,8 +413,8 @@ public sealed class FloatingToolbar : Window
         {
             entry.Value.Background = entry.Key == _owner.GetTool() ? UiFactory.AccentBrush : UiFactory.ControlBackgroundBrush;
         }
-        var drawing = _owner.GetTool() == Tool.Mouse;
-        var colorMenu = drawing;
+        var mouseMode = _owner.GetTool() == Tool.Mouse;
+        var colorMenu = mouseMode;
         if (!colorMenu)
         {
             var current = _owner.GetTool();
@@ -432,21 +432,21 @@ public sealed class FloatingToolbar : Window
         }
         // In Mouse mode the swatches and palette button show the halo colour, otherwise the pen
         // colour; the comparison ignores case.
-        var color = drawing ? _owner.GetSettings().HaloColor : _owner.GetSettings().Color;
+        var color = mouseMode ? _owner.GetSettings().HaloColor : _owner.GetSettings().Color;
         foreach (var entry in _swatches)
         {
             var name = entry.Key;
             var button = entry.Value;
             var selectedColor = string.Equals(name, color, StringComparison.OrdinalIgnoreCase);
             button.IsEnabled = colorMenu;
-            if (button.ToolTip is ToolTip chipTip) chipTip.Content = (drawing ? StringTable.GetString511() : StringTable.GetString47()) + name;
-            AutomationProperties.SetName(button, (drawing ? StringTable.GetString511() : StringTable.GetString47()) + name);
+            if (button.ToolTip is ToolTip chipTip) chipTip.Content = (mouseMode ? StringTable.GetString511() : StringTable.GetString47()) + name;
+            AutomationProperties.SetName(button, (mouseMode ? StringTable.GetString511() : StringTable.GetString47()) + name);
             button.BorderThickness = new Thickness(selectedColor ? 3 : 1);
             button.BorderBrush = selectedColor ? ShapeRenderer.CreateBrush(StringTable.GetString513()) : ShapeRenderer.CreateBrush(StringTable.GetString512());
         }
         _paletteButton.IsEnabled = _pickerButton.IsEnabled = colorMenu;
         _paletteButton.Foreground = ShapeRenderer.CreateBrush(color);
-        if (_paletteButton.ToolTip is ToolTip paletteTip) paletteTip.Content = (drawing ? StringTable.GetString515() : StringTable.GetString514()) + StringTable.GetString27() + color;
+        if (_paletteButton.ToolTip is ToolTip paletteTip) paletteTip.Content = (mouseMode ? StringTable.GetString515() : StringTable.GetString514()) + StringTable.GetString27() + color;
         _fadingButton.Content = CreateLabeledIcon(StringTable.GetString199(), _owner.GetSettings().Fading ? StringTable.GetString517() : StringTable.GetString516());
         var activeTool = _owner.GetTool();
         var textTool = activeTool == Tool.Text || activeTool == Tool.Emoji;
@@ -457,14 +457,13 @@ public sealed class FloatingToolbar : Window
         // Ranges per mode: halo 20 to 200, text and emoji 12 to 100, every other tool 1 to 80.
         // Minimum and Maximum are set before Value so the stored size is clamped to the new range,
         // not the old one.
-        _slider.Minimum = drawing ? 20 : textTool ? 12 : 1;
-        _slider.Maximum = drawing ? 200 : textTool ? 100 : 80;
-        _slider.Value = drawing ? _owner.GetSettings().HaloSize : textTool ? _owner.GetSettings().TextSize : _owner.GetSettings().Size;
-        var sliderTool = _owner.GetTool();
+        _slider.Minimum = mouseMode ? 20 : textTool ? 12 : 1;
+        _slider.Maximum = mouseMode ? 200 : textTool ? 100 : 80;
+        _slider.Value = mouseMode ? _owner.GetSettings().HaloSize : textTool ? _owner.GetSettings().TextSize : _owner.GetSettings().Size;
         // Select, Emoji and Eraser keep the slider disabled, although its range and value are
         // still refreshed.
-        _slider.IsEnabled = !(sliderTool == Tool.Select || sliderTool == Tool.Emoji || sliderTool == Tool.Eraser);
-        _slider.ToolTip = drawing ? StringTable.GetString519() : textTool ? StringTable.GetString518() : StringTable.GetString195();
+        _slider.IsEnabled = !(activeTool == Tool.Select || activeTool == Tool.Emoji || activeTool == Tool.Eraser);
+        _slider.ToolTip = mouseMode ? StringTable.GetString519() : textTool ? StringTable.GetString518() : StringTable.GetString195();
         UpdateText();
         _restoring = false;
         // RefreshState can run while minimized; calling SetMinimized again collapses the tools and
