@@ -238,19 +238,19 @@ public sealed class CursorHaloWindow : W.Window
         // While capturing or hidden, the system halo is removed as well as the window, so no halo
         // is left on screen.
         if (controller.GetIsCapturing() || controller.GetIsHidden()) { cursorHalo.ClearHalo(); if (IsVisible) Hide(); return; }
-        // 하나도 안 켜져 있으면 숨김
+        // With no halo, brand cursor, click effect or badge to show, the window hides.
         if (!controller.GetSettings().Halo && !controller.GetSettings().BrandCursor && controller.GetSettings().ClickEffect == StringTable.GetString127() && badgeUntil < DateTime.UtcNow) { cursorHalo.ClearHalo(); if (IsVisible) Hide(); return; }
         if (!IsVisible) Show();
         NativeMethods.GetCursorPos(out NativeMethods.NativePoint cursor);
-        bool leftDown = NativeMethods.GetAsyncKeyState(0x01) < 0, rightDown = NativeMethods.GetAsyncKeyState(0x02) < 0;   // GetAsyncKeyState 최상위 비트 = 지금 눌림
+        bool leftDown = NativeMethods.GetAsyncKeyState(0x01) < 0, rightDown = NativeMethods.GetAsyncKeyState(0x02) < 0;   // A set high bit from GetAsyncKeyState means the button is down now.
         // Only the change from up to down counts, so holding a button down starts the effect just
         // once.
-        bool clicked = leftDown && !leftWasDown || rightDown && !rightWasDown;   // 눌림 전환 감지 → 이펙트 시작
+        bool clicked = leftDown && !leftWasDown || rightDown && !rightWasDown;
         leftWasDown = leftDown; rightWasDown = rightDown;
         if (clicked) clickTime = DateTime.UtcNow;
         // Moves the window only when the cursor moves or a redraw is asked for, so SetWindowPos is
         // not called every 16 ms tick.
-        if (!positioned || cursor.X != lastCursor.X || cursor.Y != lastCursor.Y)   // 커서가 움직일 때만 재배치
+        if (!positioned || cursor.X != lastCursor.X || cursor.Y != lastCursor.Y)
         {
             nint hwnd = new W.Interop.WindowInteropHelper(this).Handle;
             // GetDpiForWindow returns 0 for an invalid handle, so the floor of 1 stops the window

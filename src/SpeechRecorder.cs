@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace AddOns;
 
-/// <summary>마이크 녹음 + 외장 음성 인식 프로그램. 온라인 API를 쓰지 않고 PC에서 직접 받아쓴다.</summary>
+/// <summary>Microphone recording and an external speech-recognition program. It transcribes on the PC itself, with no online API.</summary>
 public sealed class SpeechRecorder : IDisposable
 {
     /// <summary>
@@ -91,12 +91,12 @@ public sealed class SpeechRecorder : IDisposable
     {
         SignedPackageLoader.VerifyAndLoad(StringTable.GetString19());
         var result = await ProcessRunner.RunAsync(ProcessRunner.FindFile(Path.Combine(AppStorage.DataRoot(), StringTable.GetString383(), StringTable.GetString390()), StringTable.GetString391()), new[] { StringTable.GetString644(), Path.Combine(AppStorage.GetModelsRoot(), StringTable.GetString393()), StringTable.GetString668(), wavePath, StringTable.GetString669(), language, StringTable.GetString650(), StringTable.GetString651(), StringTable.GetString670(), StringTable.GetString671(), StringTable.GetString672(), wavePath }, token);
-        // On a nonzero exit code, only the last 400 characters of the third tuple item go into the
+        // On a nonzero exit code, only the last 400 characters of the error output go into the
         // exception message.
-        if (result.Item1 != 0) throw new InvalidOperationException(StringTable.GetString673() + result.Item3[^Math.Min(result.Item3.Length, 400)..]);
-        // The output file written beside the wave file is preferred; the second tuple item is the
+        if (result.ExitCode != 0) throw new InvalidOperationException(StringTable.GetString673() + result.Error[^Math.Min(result.Error.Length, 400)..]);
+        // The output file written beside the wave file is preferred; the standard output is the
         // fallback.
-        return File.Exists(wavePath + StringTable.GetString667()) ? File.ReadAllText(wavePath + StringTable.GetString667()).Trim() : result.Item2.Trim();
+        return File.Exists(wavePath + StringTable.GetString667()) ? File.ReadAllText(wavePath + StringTable.GetString667()).Trim() : result.Output.Trim();
     }
     /// <summary>
     /// Cancelling first makes any in-flight transcription drop its result. Calling Stop twice is
@@ -107,10 +107,10 @@ public sealed class SpeechRecorder : IDisposable
     public static string? GetSetupError(string? dir = null)
     {
         dir ??= AppStorage.DataRoot();
-        string python = Path.Combine(dir, StringTable.GetString383(), StringTable.GetString390()), model = Path.Combine(dir, StringTable.GetString387(), StringTable.GetString393());
+        string engine = Path.Combine(dir, StringTable.GetString383(), StringTable.GetString390()), model = Path.Combine(dir, StringTable.GetString387(), StringTable.GetString393());
         // At least one matching file must exist anywhere under the folder, not just the folder
         // itself.
-        if (!Directory.Exists(python) || !Directory.EnumerateFiles(python, StringTable.GetString391(), SearchOption.AllDirectories).Any()) return StringTable.GetString392();
+        if (!Directory.Exists(engine) || !Directory.EnumerateFiles(engine, StringTable.GetString391(), SearchOption.AllDirectories).Any()) return StringTable.GetString392();
         // A zero-length model file counts as missing.
         return new FileInfo(model).Exists && new FileInfo(model).Length > 0 ? null : StringTable.GetString394();
     }
