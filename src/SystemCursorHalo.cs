@@ -114,9 +114,8 @@ internal sealed class SystemCursorHalo : IDisposable
         {
             RestoreSystemCursors();
         }
-        catch (Exception exception)
+        catch
         {
-            _ = exception;
         }
     }
 

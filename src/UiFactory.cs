@@ -199,9 +199,9 @@ public static class UiFactory
     public static WrapPanel CreateWrapPanel(params UIElement[] elements)
     {
         WrapPanel wrapPanel = new WrapPanel();
-        foreach (UIElement uIElement in elements)
+        foreach (UIElement element in elements)
         {
-            wrapPanel.Children.Add(uIElement);
+            wrapPanel.Children.Add(element);
         }
         return wrapPanel;
     }
