@@ -47,15 +47,15 @@ internal static partial class NativeMethods
     public static nint GetWindowHandle(Window window) => new WindowInteropHelper(window).Handle;
 
     /// <summary>
-    /// Always adds style bit 0x80 to the extended style at index -20. When tool is true, it also
+    /// Always adds style bit 0x80 to the extended style at index -20. When clickThrough is true, it also
     /// sets 0x20 and 0x08000000, and otherwise clears them.
     /// </summary>
-    public static void SetClickThrough(Window window, bool tool)
+    public static void SetClickThrough(Window window, bool clickThrough)
     {
         nint handle = new WindowInteropHelper(window).Handle;
         if (handle == 0) return;
         long style = GetWindowLongPtrW(handle, -20).ToInt64() | 0x80;
-        style = tool ? (style | 0x20 | 0x08000000) : style & ~(0x20 | 0x08000000);
+        style = clickThrough ? (style | 0x20 | 0x08000000) : style & ~(0x20 | 0x08000000);
         SetWindowLongPtrW(handle, -20, new IntPtr(style));
         // A style change does not take effect until SetWindowPos is called with the frame-changed
         // flag. Flags 0x37 keep the position, size and z-order and do not activate the window.
@@ -88,9 +88,9 @@ internal static partial class NativeMethods
     /// <summary>
     /// Walks the windows above this one in z-order, since command 3 moves to the previous window.
     /// It reports any visible window whose rectangle intersects this window's rectangle. Unless
-    /// visible is true, windows of this process are ignored.
+    /// includeOwnProcess is true, windows of this process are ignored.
     /// </summary>
-    public static bool IsOverlapped(Window window, bool visible = false)
+    public static bool IsOverlapped(Window window, bool includeOwnProcess = false)
     {
         NativeRect target; GetWindowRect(GetWindowHandle(window), out target);
         for (nint current = GetWindow(GetWindowHandle(window), 3); current != 0; current = GetWindow(current, 3))
@@ -99,7 +99,7 @@ internal static partial class NativeMethods
             GetWindowThreadProcessId(current, out uint process);
             // Windows of this process are skipped here, so the app's own overlays do not count as
             // covering it.
-            if (!visible && (long)process == Environment.ProcessId) continue;
+            if (!includeOwnProcess && (long)process == Environment.ProcessId) continue;
             // The edges are compared strictly, so rectangles that only touch do not count as
             // overlapping.
             if (GetWindowRect(current, out NativeRect rect) && rect.Right > target.Left && rect.Left < target.Right && rect.Bottom > target.Top && rect.Top < target.Bottom) return true;
