@@ -66,6 +66,8 @@ while (true)
     }
 
     byte[] bytes = Encoding.UTF8.GetBytes(reply);
+    // One request per connection: a kept-alive HttpListener connection was seen to drop the next request under load.
+    response.KeepAlive = false;
     response.ContentType = "application/json";
     response.ContentLength64 = bytes.Length;
     response.OutputStream.Write(bytes);
